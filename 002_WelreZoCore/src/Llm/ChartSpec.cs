@@ -1,0 +1,18 @@
+namespace WelreZo.Core.Llm;
+
+/// <summary>
+/// LLM-inferred chart hint for a query result (Run 5, Block 34). Serialised into the <c>chart_data</c>
+/// column by <c>QueryStorageService</c>. <c>Kind</c> is the chart type; for <see cref="ChartKind.Table"/>
+/// the column names are <c>null</c>. Rides on the Block 18 Pydantic structured-output response.
+/// </summary>
+/// <param name="Kind">Inferred chart type.</param>
+/// <param name="LabelColumn">Column to chart as the label, or null.</param>
+/// <param name="ValueColumn">Column to chart as the value, or null.</param>
+public sealed record ChartSpec(
+    ChartKind Kind,
+    string? LabelColumn = null,
+    string? ValueColumn = null)
+{
+    /// <summary>Returns the default table-chart hint (no label/value columns).</summary>
+    public static ChartSpec Table { get; } = new(ChartKind.Table);
+}
