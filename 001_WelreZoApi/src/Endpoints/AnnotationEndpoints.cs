@@ -4,7 +4,6 @@ using WelreZo.Core.Annotations;
 using WelreZo.Core.Connections;
 using WelreZo.Core.Querying;
 using WelreZo.Core.Schema;
-using WelreZo.Core.Services;
 
 namespace WelreZo.Api.Endpoints;
 
@@ -52,9 +51,9 @@ public static class AnnotationEndpoints
             SchemaCatalog catalog;
             try
             {
-                // Uses the cached schema (refresh: false); a scan never forces a fresh read of the
+                // Uses the cached schema (forceRefresh: false); a scan never forces a fresh read of the
                 // database.
-                catalog = await schema.GetSchemaAsync(profile, database, refresh: false, ct);
+                catalog = await schema.GetSchemaAsync(profile, database, forceRefresh: false, ct);
             }
             catch (Exception ex)
             {
@@ -111,7 +110,7 @@ public static class AnnotationEndpoints
             SchemaCatalog catalog;
             try
             {
-                catalog = await schema.GetSchemaAsync(profile, req.Database, refresh: false, ct);
+                catalog = await schema.GetSchemaAsync(profile, req.Database, forceRefresh: false, ct);
             }
             catch (Exception ex)
             {

@@ -89,7 +89,7 @@ public static class AuthEndpoints
                 pending.Set(provider, start.State);
                 // Open the browser only after the flow started successfully.
                 BrowserLauncher.Open(start.AuthorizeUrl);
-                return ApiResults.Ok(new OAuthStartResult(start.AuthorizeUrl, OpenedInBrowser: true));
+                return ApiResults.Ok(new OAuthStartResult(start.AuthorizeUrl, Opened: true));
             }
             catch (CloudSessionException ex)
             {

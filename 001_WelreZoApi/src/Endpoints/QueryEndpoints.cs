@@ -200,7 +200,7 @@ public static class QueryEndpoints
                 // This arm is only reached when Answerable is true, since the false case is
                 // matched first. A lint hit skips the guard and executor entirely and goes
                 // straight to the repair path with a synthetic error.
-                case _ when SqlDivisionLint.HasUnprotectedDivision(generation.Sql):
+                case true when SqlDivisionLint.HasUnprotectedDivision(generation.Sql):
                     lintTriggered = true;
                     error = "Query contains a division whose denominator is not wrapped in " +
                             "NULLIF(<denominator>, 0); a zero denominator will fail at runtime with " +
@@ -295,7 +295,7 @@ public static class QueryEndpoints
             var selectionInfo = new TableSelectionInfo(
                 Method: selection.Method.ToString(),
                 SourceTableCount: selection.SourceTableCount,
-                SelectedTableCount: selection.SelectedTables.Count,
+                SelectedCount: selection.SelectedTables.Count,
                 SelectedTables: selection.SelectedTables);
 
             var confirmedGuide = await annotations.GetAsync(id, req.Database, ct);
