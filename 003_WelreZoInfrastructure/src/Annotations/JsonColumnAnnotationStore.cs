@@ -72,12 +72,12 @@ public sealed class JsonColumnAnnotationStore : IColumnAnnotationStore
             var all = await ReadAllAsync(ct);
             var persisted = all.TryGetValue(connectionId, out var perDb) ? perDb : new Dictionary<string, PersistedDatabase>();
 
-            // Only reviewed columns carry over a rescan; untouched entries are dropped and rebuilt
+            // Only reviewed columns carry over a rescan; still-flagged entries are dropped and rebuilt
             // from the new flags, so stale guesses never survive. Keys compare case-insensitively,
             // so "dbo.Users.Email" and "DBO.users.email" are one column, and two stored columns
             // that differ only by case would make ToDictionary throw.
             var columnsByName = (persisted.TryGetValue(Key(database), out var existing) ? existing.Columns : new List<PersistedColumn>())
-                .Where(c => c.Status != AnnotationStatus.Untouched)
+                .Where(c => c.Status != AnnotationStatus.Flagged)
                 .ToDictionary(c => $"{c.Schema}.{c.Table}.{c.Column}", c => c, StringComparer.OrdinalIgnoreCase);
 
             var next = new List<PersistedColumn>();
@@ -86,11 +86,11 @@ public sealed class JsonColumnAnnotationStore : IColumnAnnotationStore
             {
                 var k = $"{f.Schema}.{f.Table}.{f.Column}"; seen.Add(k);
                 // A prior decision keeps its Meaning and Status while the scan refreshes type,
-                // guess and confidence; a column seen for the first time starts Untouched with no
+                // guess and confidence; a column seen for the first time starts Flagged with no
                 // meaning.
                 next.Add(columnsByName.TryGetValue(k, out var prior)
                     ? prior with { DataType = f.DataType, Guess = f.Guess, Confidence = f.Confidence }
-                    : new PersistedColumn(f.Schema, f.Table, f.Column, f.DataType, f.Guess, f.Confidence, null, AnnotationStatus.Untouched));
+                    : new PersistedColumn(f.Schema, f.Table, f.Column, f.DataType, f.Guess, f.Confidence, null, AnnotationStatus.Flagged));
             }
             // Keep reviewed columns that the scan no longer reports.
             foreach (var (k, c) in columnsByName) if (!seen.Contains(k)) next.Add(c);

@@ -31,7 +31,7 @@ public sealed partial class ConnectionStringDescriber : IConnectionStringDescrib
             return engine switch
             {
                 DatabaseEngine.SqlServer => DescribeSqlServer(connectionString),
-                DatabaseEngine.Postgres => DescribePostgres(connectionString),
+                DatabaseEngine.PostgreSql => DescribePostgres(connectionString),
                 DatabaseEngine.MySql => DescribeMySql(connectionString),
                 DatabaseEngine.Oracle => DescribeOracle(connectionString),
                 _ => null,
@@ -61,7 +61,7 @@ public sealed partial class ConnectionStringDescriber : IConnectionStringDescrib
             return engine switch
             {
                 DatabaseEngine.SqlServer => CarryOverSqlServer(candidate, stored),
-                DatabaseEngine.Postgres => CarryOverPostgres(candidate, stored),
+                DatabaseEngine.PostgreSql => CarryOverPostgres(candidate, stored),
                 DatabaseEngine.MySql => CarryOverMySql(candidate, stored),
                 DatabaseEngine.Oracle => CarryOverOracle(candidate, stored),
                 _ => candidate,

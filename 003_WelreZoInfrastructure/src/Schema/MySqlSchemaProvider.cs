@@ -170,11 +170,11 @@ public sealed partial class MySqlSchemaProvider : ISchemaProvider
             var k = new TableKey(r.GetString(0), r.GetString(1));
             var fk = new ForeignKey(
                 Column:        r.GetString(2),
-                ReferencedTable: r.GetString(3),
-                ReferencedColumn: r.GetString(4),
-                ConstraintName:  r.GetString(5));
+                RefSchema:     r.GetString(3),
+                RefTable:      r.GetString(4),
+                RefColumn:     r.GetString(5));
             // A table can have several foreign keys, and a composite one adds one entry per
-            // column, all sharing the same constraint name.
+            // column.
             if (!dict.TryGetValue(k, out var list))
                 dict[k] = list = new List<ForeignKey>();
             list.Add(fk);
