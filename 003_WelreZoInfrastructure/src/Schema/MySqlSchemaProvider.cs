@@ -62,6 +62,21 @@ public sealed partial class MySqlSchemaProvider : ISchemaProvider
         return names;
     }
 
+    /// <summary>
+    /// True when the login holds INSERT, UPDATE, DELETE or CREATE globally, on the connection's database,
+    /// or on one of its tables or columns.
+    /// </summary>
+    public async Task<bool?> HasWriteAccessAsync(ConnectionProfile profile, CancellationToken ct = default)
+    {
+        await using var conn = new MySqlConnection(profile.ConnectionString);
+        await conn.OpenAsync(ct);
+        await using var cmd = new MySqlCommand(WriteAccessSql, conn)
+        {
+            CommandTimeout = SchemaCommandTimeoutSeconds
+        };
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct)) != 0;
+    }
+
     public async Task<SchemaCatalog> GetSchemaAsync(ConnectionProfile profile, CancellationToken ct = default)
     {
         await using var conn = new MySqlConnection(profile.ConnectionString);
