@@ -1,3 +1,7 @@
+using MySqlConnector;
+using Npgsql;
+using WelreZo.Core.Connections;
+
 namespace WelreZo.Tests;
 
 /// <summary>
@@ -21,6 +25,22 @@ public static class TestDatabases
     /// <summary>MariaDB, read-only login welrezo_ro on welrezo_test.</summary>
     public static string MySqlReadOnly => Read("WELREZO_TEST_MYSQL_RO",
         "Server=127.0.0.1;Port=3306;User ID=welrezo_ro;Password=welrezo_ro;Database=welrezo_test");
+
+    /// <summary>Runs setup SQL (several statements allowed) on PostgreSQL or MySQL.</summary>
+    public static async Task RunAsync(DatabaseEngine engine, string connectionString, string sql)
+    {
+        if (engine == DatabaseEngine.PostgreSql)
+        {
+            await using var pg = new NpgsqlConnection(connectionString);
+            await pg.OpenAsync();
+            await new NpgsqlCommand(sql, pg).ExecuteNonQueryAsync();
+            return;
+        }
+
+        await using var my = new MySqlConnection(connectionString);
+        await my.OpenAsync();
+        await new MySqlCommand(sql, my).ExecuteNonQueryAsync();
+    }
 
     private static string Read(string variable, string fallback)
         => Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value ? value : fallback;
