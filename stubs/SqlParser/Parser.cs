@@ -16,6 +16,14 @@ public sealed class Parser
     private const string StringToken = "'";
     private const string QuotedNameToken = "\"";
 
+    /// <summary>Keywords that start a statement of their own and have no place inside a query.</summary>
+    private static readonly HashSet<string> StatementKeywords =
+    [
+        "INSERT", "UPDATE", "DELETE", "MERGE", "CREATE", "DROP", "ALTER", "TRUNCATE", "EXEC", "EXECUTE",
+        "GRANT", "REVOKE", "DENY", "DECLARE", "BACKUP", "RESTORE", "DBCC", "SHUTDOWN", "KILL", "CALL",
+        "COMMIT", "ROLLBACK",
+    ];
+
     /// <summary>
     /// Parses <paramref name="sql"/> under <paramref name="dialect"/>. Statements holding only whitespace or
     /// comments (an empty trailing statement, for one) are no statements.
@@ -138,7 +146,25 @@ public sealed class Parser
         }
 
         var keyword = MainKeyword(tokens, 0, out _);
-        statements.Add(keyword == "SELECT" ? new Statement.Select() : new Statement.Other(keyword));
+        if (keyword != "SELECT")
+        {
+            statements.Add(new Statement.Other(keyword));
+            return;
+        }
+
+        // Without ';' another statement can still follow (SQL Server runs "SELECT 1 DELETE FROM t" as two):
+        // a statement keyword inside a query is not read. A qualified name (t.update), a function call
+        // (TRUNCATE(x, 2)) and FOR [NO KEY] UPDATE are no statement keywords.
+        for (var j = 1; j < tokens.Count; j++)
+        {
+            if (StatementKeywords.Contains(tokens[j]) && tokens[j - 1] != "." && At(tokens, j + 1) != "("
+                && !(tokens[j] == "UPDATE" && tokens[j - 1] is "FOR" or "KEY"))
+            {
+                throw new ParserException($"Sorgu içinde beklenmeyen {tokens[j]} ifadesi.");
+            }
+        }
+
+        statements.Add(new Statement.Select());
     }
 
     /// <summary>
