@@ -7,6 +7,8 @@ using WelreZo.Infrastructure.Querying;
 using WelreZo.Infrastructure.Security;
 using Xunit;
 
+// DpapiSecretProtector is marked for Windows; elsewhere the ProtectedData stand-in serves it.
+#pragma warning disable CA1416
 
 namespace WelreZo.Tests.Infrastructure;
 
