@@ -37,7 +37,7 @@ public sealed class Parser
         while (i < sql.Length)
         {
             var c = sql[i];
-            var next = i + 1 < sql.Length ? sql[i + 1] : '\0';
+            var next = At(sql, i + 1);
             if (char.IsWhiteSpace(c))
             {
                 i++;
@@ -53,9 +53,9 @@ public sealed class Parser
             }
             else if (c == '/' && next == '*')
             {
-                if (dialect.ExecutableComments && i + 2 < sql.Length && sql[i + 2] == '!')
+                if (dialect.ExecutableComments && (At(sql, i + 2) == '!' || (At(sql, i + 2) == 'M' && At(sql, i + 3) == '!')))
                 {
-                    throw new ParserException($"Çalıştırılabilir yorum (/*! … */) okunamıyor ({i + 1}. karakter).");
+                    throw new ParserException($"Çalıştırılabilir yorum (/*! … */, /*M! … */) okunamıyor ({i + 1}. karakter).");
                 }
 
                 i = SkipBlockComment(sql, i, dialect.NestedComments);
@@ -145,7 +145,7 @@ public sealed class Parser
             return;
         }
 
-        var keyword = MainKeyword(tokens, 0, out _);
+        var keyword = MainKeyword(tokens, 0);
         if (keyword != "SELECT")
         {
             statements.Add(new Statement.Other(keyword));
@@ -170,14 +170,12 @@ public sealed class Parser
     /// <summary>
     /// The keyword of the statement starting at <paramref name="start"/>, past leading parentheses. For WITH it
     /// is the main statement's keyword, unless a common table expression is not itself a query: then that
-    /// expression's keyword (a data-modifying WITH is no query). <paramref name="end"/> is where the WITH
-    /// clause ends.
+    /// expression's keyword (a data-modifying WITH is no query).
     /// </summary>
-    private static string MainKeyword(List<string> tokens, int start, out int end)
+    private static string MainKeyword(List<string> tokens, int start)
     {
         var j = start;
         while (j < tokens.Count && tokens[j] == "(") j++;
-        end = j;
         if (j >= tokens.Count || !IsWord(tokens[j]))
         {
             throw new ParserException("İfade bir anahtar sözcükle başlamıyor.");
@@ -212,7 +210,7 @@ public sealed class Parser
                 throw new ParserException("WITH ifadesinde parantez içinde sorgu bekleniyordu.");
             }
 
-            var body = MainKeyword(tokens, j + 1, out _);
+            var body = MainKeyword(tokens, j + 1);
             if (body != "SELECT")
             {
                 return body;
@@ -223,11 +221,12 @@ public sealed class Parser
             j++;
         }
 
-        end = j;
-        return MainKeyword(tokens, j, out _);
+        return MainKeyword(tokens, j);
     }
 
     private static string? At(List<string> tokens, int index) => index < tokens.Count ? tokens[index] : null;
+
+    private static char At(string sql, int index) => index < sql.Length ? sql[index] : '\0';
 
     private static bool IsWord(string token) => char.IsLetter(token[0]) || token[0] == '_';
 
