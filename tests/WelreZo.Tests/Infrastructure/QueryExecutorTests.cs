@@ -7,6 +7,7 @@ using Xunit;
 
 namespace WelreZo.Tests.Infrastructure;
 
+[Collection("Databases")]
 public class QueryExecutorTests
 {
     private static async Task<(IQueryExecutor Executor, ConnectionProfile Profile)> ArrangeAsync(DatabaseEngine engine)

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace WelreZo.Tests.Infrastructure;
 
+[Collection("Databases")]
 public class SchemaProviderTests
 {
     private const string PostgresSetup =
