@@ -105,6 +105,7 @@ public sealed class ApiTests(ApiFixture api)
     [Fact]
     public async Task Generate_returns_sql_for_the_matching_table()
     {
+        await SignInAsNewOwner();
         var id = await SaveConnection();
         var data = await PostData($"/api/connections/{id}/generate", new { question = "mağaza müşterilerinin şehirleri" });
         Assert.True((bool)data["answerable"]!);
@@ -114,6 +115,7 @@ public sealed class ApiTests(ApiFixture api)
     [Fact]
     public async Task Ask_runs_the_generated_sql_and_registers_it()
     {
+        await SignInAsNewOwner();
         var id = await SaveConnection();
         var data = await PostData($"/api/connections/{id}/ask", new { question = "mağaza müşterileri ad ve şehir" });
         Assert.Null((string?)data["error"]);
@@ -125,6 +127,7 @@ public sealed class ApiTests(ApiFixture api)
     [Fact]
     public async Task Verify_pins_a_question_that_meets_the_schema()
     {
+        await SignInAsNewOwner();
         var id = await SaveConnection();
         Assert.True((bool)(await PostData($"/api/connections/{id}/verify", new { question = "müşteri siparişleri" }))["pinned"]!);
     }
@@ -148,6 +151,7 @@ public sealed class ApiTests(ApiFixture api)
     [Fact]
     public async Task Risk_scan_then_review_decisions_confirm_a_column()
     {
+        await SignInAsNewOwner();
         var id = await SaveConnection();
         var scan = await PostData($"/api/connections/{id}/risks/scan", new { });
         var email = scan["entries"]!.AsArray().Single(e => (string?)e!["qualifiedColumn"] == "public.magaza_musteri.email")!;
@@ -171,6 +175,8 @@ public sealed class ApiTests(ApiFixture api)
     [Fact]
     public async Task A_member_is_refused_management_and_sees_no_sql()
     {
+        // Saved signed out, the connection moves into the member's account folder at sign-in.
+        await PostData("/api/auth/logout", new { });
         var id = await SaveConnection();
         await PostData("/api/auth/register", new { email = ApiFixture.MemberEmail, password = "Parola-123" });
         try
@@ -196,6 +202,10 @@ public sealed class ApiTests(ApiFixture api)
         Assert.True(response.StatusCode == expected, $"{response.StatusCode}: {body.ToJsonString()}");
         return body["data"]!;
     }
+
+    /// <summary>The model answers only a signed-in session.</summary>
+    private Task<JsonNode> SignInAsNewOwner() =>
+        PostData("/api/auth/register", new { email = $"sahip-{Guid.NewGuid():n}@example.com", password = "Parola-123" });
 
     private async Task<string> SaveConnection() => (string)(await PostData("/api/connections",
         new { name = "Mağaza", engine = "PostgreSql", connectionString = TestDatabases.Postgres }))["id"]!;
