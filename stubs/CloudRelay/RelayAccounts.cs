@@ -174,6 +174,8 @@ internal sealed class RelayAccounts(RelaySettings settings)
 
     public int CountTelemetryEvent() => Interlocked.Increment(ref _telemetryEvents);
 
+    public int TelemetryEvents => Volatile.Read(ref _telemetryEvents);
+
     private Account NewAccount(string email)
     {
         var member = settings.MemberEmails.Contains(email, StringComparer.OrdinalIgnoreCase);

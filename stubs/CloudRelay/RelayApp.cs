@@ -38,6 +38,7 @@ public static class RelayApp
         app.MapGet("/v1/ping", () => Results.Ok(new { ok = true }));
         app.MapPost("/v1/telemetry/events", (RelayAccounts relay) =>
             Results.Accepted(value: new { received = relay.CountTelemetryEvent() }));
+        app.MapGet("/v1/telemetry/events", (RelayAccounts relay) => Results.Ok(new { received = relay.TelemetryEvents }));
 
         app.MapPost("/v1/auth/register", (Credentials c, RelayAccounts relay) => relay.Register(c.Email, c.Password));
         app.MapPost("/v1/auth/login", (Credentials c, RelayAccounts relay) => relay.Login(c.Email, c.Password));

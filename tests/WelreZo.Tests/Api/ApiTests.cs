@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using WelreZo.Core.Telemetry;
 using Xunit;
 
 namespace WelreZo.Tests.Api;
@@ -193,6 +195,39 @@ public sealed class ApiTests(ApiFixture api)
         finally
         {
             await PostData("/api/auth/logout", new { });
+        }
+    }
+
+    [Fact]
+    public async Task Telemetry_reaches_the_relay_only_once_turned_on()
+    {
+        var telemetry = api.Factory.Services.GetRequiredService<ITelemetry>();
+        using var relay = api.Factory.Services.GetRequiredService<IHttpClientFactory>().CreateClient("cloud");
+        // Polls the stand-in relay's intake count until it reaches `expected` or the time is up.
+        async Task<int> Received(int expected, TimeSpan within)
+        {
+            var deadline = DateTime.UtcNow + within;
+            while (true)
+            {
+                var count = (int)JsonNode.Parse(await relay.GetStringAsync("v1/telemetry/events"))!["received"]!;
+                if (count >= expected || DateTime.UtcNow >= deadline)
+                    return count;
+                await Task.Delay(50);
+            }
+        }
+
+        var before = await Received(0, TimeSpan.Zero);
+        await SaveConnection();
+        Assert.Equal(before, await Received(before + 1, TimeSpan.FromSeconds(1)));
+        try
+        {
+            telemetry.SetEnabled(true);
+            await SaveConnection();
+            Assert.Equal(before + 1, await Received(before + 1, TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            telemetry.SetEnabled(false);
         }
     }
 
