@@ -216,6 +216,7 @@ public sealed class ApiTests(ApiFixture api)
             }
         }
 
+        // Off, the default: saving a connection sends nothing within a second.
         var before = await Received(0, TimeSpan.Zero);
         await SaveConnection();
         Assert.Equal(before, await Received(before + 1, TimeSpan.FromSeconds(1)));
