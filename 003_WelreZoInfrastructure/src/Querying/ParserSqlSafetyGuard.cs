@@ -97,7 +97,8 @@ public sealed partial class ParserSqlSafetyGuard : ISqlSafetyGuard
 
     /// <summary>
     /// Ayrıştırıcının ve veritabanı motorunun aynı SQL'i farklı yorumlayabileceği sözcüksel durumları bulur:
-    /// dize içinde ters-eğik çizgiyle kaçırılmış tırnak ve iç içe blok yorum. PostgreSQL için denetim yapılmaz.
+    /// dize içinde ters-eğik çizgiyle kaçırılmış tırnak, iç içe blok yorum ve MySQL/MariaDB'nin çalıştırdığı koşullu yorum.
+    /// PostgreSQL için denetim yapılmaz.
     /// </summary>
     internal static string? LexicalDivergenceReason(string sql, DatabaseEngine engine)
     {
@@ -131,6 +132,10 @@ public sealed partial class ParserSqlSafetyGuard : ISqlSafetyGuard
             }
             else if (c == '/' && i + 1 < n && sql[i + 1] == '*')
             {
+                if (engine == DatabaseEngine.MySql && i + 2 < n && (sql[i + 2] == '!' || (sql[i + 2] == 'M' && i + 3 < n && sql[i + 3] == '!')))
+                {
+                    return "Sunucunun çalıştırdığı koşullu yorum (/*! … */, /*M! … */) güvenli biçimde denetlenemiyor; yorumun içindeki SQL'i yorum dışına yazın ya da yorumu kaldırın.";
+                }
                 i += 2;
                 while (i < n)
                 {

@@ -46,16 +46,23 @@ public sealed class AccountScopedDataPaths : IAccountDataPaths
         await MigrationGate.WaitAsync(cancellationToken);
         try
         {
-            Directory.CreateDirectory(scopedDir);
+            // A caller that waited here finds the folder the first caller finished.
+            if (Directory.Exists(scopedDir))
+                return scopedDir;
+            // Files move into a staging folder that takes the account folder's name only once all
+            // have moved, so no caller sees a half-migrated folder and a failed move is retried.
+            var stagingDir = scopedDir + ".migrating";
+            Directory.CreateDirectory(stagingDir);
             foreach (var file in MigratedFiles)
             {
                 var source = Path.Combine(_baseDir, file);
-                var target = Path.Combine(scopedDir, file);
-                // Never overwrites a file already in the account folder; the older copy stays in
+                var target = Path.Combine(stagingDir, file);
+                // Never overwrites a file an earlier attempt already moved; the older copy stays in
                 // the base folder.
                 if (File.Exists(source) && !File.Exists(target))
                     File.Move(source, target);
             }
+            Directory.Move(stagingDir, scopedDir);
         }
         finally
         {

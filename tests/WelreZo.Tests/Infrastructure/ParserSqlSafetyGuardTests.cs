@@ -42,6 +42,7 @@ public class ParserSqlSafetyGuardTests
     [InlineData(DatabaseEngine.SqlServer, "SELECT * FROM msdb.dbo.sp_add_job", "yönetim komutu")]
     [InlineData(DatabaseEngine.MySql, @"SELECT 'it\'s'", "ters-eğik")]
     [InlineData(DatabaseEngine.SqlServer, "SELECT 1 /* a /* b */ */", "İç içe blok yorum")]
+    [InlineData(DatabaseEngine.MySql, "SELECT 1 /*!50000 , 2 */", "koşullu yorum")]
     [InlineData(DatabaseEngine.PostgreSql, "SELECT 'abc", "ayrıştırılamadı")]
     [InlineData(DatabaseEngine.SqlServer, "SELECT [abc FROM t", "ayrıştırılamadı")]
     [InlineData(DatabaseEngine.PostgreSql, "SELECT 1 /* open", "ayrıştırılamadı")]
