@@ -1,9 +1,8 @@
 namespace WelreZo.Core.Llm;
 
 /// <summary>
-/// LLM-inferred chart hint for a query result (Run 5, Block 34). Serialised into the <c>chart_data</c>
-/// column by <c>QueryStorageService</c>. <c>Kind</c> is the chart type; for <see cref="ChartKind.Table"/>
-/// the column names are <c>null</c>. Rides on the Block 18 Pydantic structured-output response.
+/// LLM-inferred chart hint for a query result, part of <see cref="SqlGenerationResult"/>. <c>Kind</c> is the
+/// chart type; for <see cref="ChartKind.Table"/> the column names are <c>null</c>.
 /// </summary>
 /// <param name="Kind">Inferred chart type.</param>
 /// <param name="LabelColumn">Column to chart as the label, or null.</param>

@@ -1,9 +1,8 @@
 namespace WelreZo.Core.Llm;
 
 /// <summary>
-/// Plain value result of the GET /query/llm-connectivity probe ({ok,message}). Distinct from
-/// LlmValidateResult so walking back through LlmValidateFix does not cycle. Block 15.
+/// Plain value result of <see cref="ILlmProvider.TestAsync"/> ({ok,message}).
 /// </summary>
-/// <param name="Ok">Whether the sidecar reached the provider.</param>
+/// <param name="Ok">Whether the provider was reached.</param>
 /// <param name="Message">Human-readable status / failure reason.</param>
 public sealed record LlmConnectivity(bool Ok, string Message);

@@ -1,9 +1,8 @@
 namespace WelreZo.Core.Llm;
 
 /// <summary>
-/// Supplies per-call LLM credentials (Run 5, Block 32). <c>LlmHttpClient</c> reads these fresh at each
-/// call to (a) build the <c>Authorization: Bearer</c> header and (b) stamp the Python <c>llm_client</c>
-/// with the operator's configured model. <c>None</c> is the offline default.
+/// Per-call LLM credentials: each <see cref="ILlmProvider"/> call takes them explicitly, with the
+/// operator's configured model. <c>None</c> is the default.
 /// </summary>
 /// <param name="ApiKey">The runtime-stored API key.</param>
 /// <param name="Model">The configured model string.</param>

@@ -6,8 +6,8 @@ namespace WelreZo.Core.Querying;
 public sealed record QueryColumn(string Name, string DataType);
 
 /// <summary>
-/// Read-only result of a <c>DuckDbQueryRunner.ExecuteAsync</c> call (Block 6c). <c>Truncated</c> is
-/// true when the read loop hit <c>maxRows</c> with the result set still non-exhausted.
+/// Read-only result of an <see cref="IQueryExecutor.ExecuteAsync"/> call. <c>Truncated</c> is
+/// true when the read loop hit the row limit with the result set still non-exhausted.
 /// </summary>
 /// <param name="Columns">Result columns in declaration order.</param>
 /// <param name="Rows">Row data (each inner list parallels <c>Columns</c>).</param>

@@ -1,7 +1,7 @@
 namespace WelreZo.Core.Querying;
 
 /// <summary>
-/// Produced by <c>SqlSafetyValidator</c> (Block 6c). <c>Reason</c> is non-null only when
+/// Produced by <see cref="ISqlSafetyGuard.Validate"/>. <c>Reason</c> is non-null only when
 /// <c>IsAllowed</c> is false.
 /// </summary>
 public sealed record SqlSafetyResult(bool IsAllowed, string? Reason)

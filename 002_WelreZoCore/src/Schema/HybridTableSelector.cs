@@ -4,7 +4,7 @@ using WelreZo.Core.Text;
 namespace WelreZo.Core.Schema;
 
 /// <summary>
-/// The L2 selector. Cheap lexical scoring ranks tables; the LLM router and FK expansion run only
+/// Cheap lexical scoring ranks tables; the LLM router and FK expansion run only
 /// when they add information. Every fallback returns a schema — a question never dies here.
 /// </summary>
 public sealed class HybridTableSelector : ITableSelector
@@ -53,7 +53,7 @@ public sealed class HybridTableSelector : ITableSelector
     {
         var sourceCount = catalog.TableCount;
 
-        // L1: small schema — break-even is observed, not assumed.
+        // Small schema — break-even is observed, not assumed.
         if (sourceCount <= _options.SmallSchemaThreshold)
         {
             return Full(catalog, TableSelectionMethod.FullSchema);
@@ -64,7 +64,7 @@ public sealed class HybridTableSelector : ITableSelector
         // keyword path would keep.
         var hasStrong = scored.Take(_options.MaxBaseTables).Any(static s => s.Strong);
 
-        // L2: lexical decides on its own when it is decisive.
+        // Lexical scoring decides on its own when it is decisive.
         var lexicalSufficient = scored.Count > 0
             && scored.Count <= _options.MaxBaseTables
             && hasStrong;

@@ -4,7 +4,7 @@ namespace WelreZo.Core.Schema;
 
 /// <summary>
 /// Engine-specific reader. Each engine exposes its own system catalog; this abstraction is the
-/// canonical L1 metadata layer every downstream feature (NL2SQL, charts, exploration) builds on.
+/// canonical metadata layer every downstream feature (NL2SQL, charts, exploration) builds on.
 /// </summary>
 public interface ISchemaProvider
 {
