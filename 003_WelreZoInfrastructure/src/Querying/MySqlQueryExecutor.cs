@@ -45,7 +45,7 @@ public sealed class MySqlQueryExecutor : IQueryExecutor
 
         await using var reader = await command.ExecuteReaderAsync(ct);
         // Reads at most rowLimit rows and reports whether more rows were left unread.
-        var (columns, rows, truncated) = await QueryReader.ReadAsync(reader, rowLimit, ct, null);
+        var (columns, rows, truncated) = await QueryReader.ReadAsync(reader, rowLimit, ct);
 
         sw.Stop();
         // The elapsed time covers opening the connection as well as running and reading the query.

@@ -39,39 +39,21 @@ public sealed class NpgsqlQueryExecutor : IQueryExecutor
         // the query did persists.
         await using var tx = await connection.BeginTransactionAsync(ct);
 
-        NpgsqlCommand? roCmd = null;
-        NpgsqlCommand? cmd = null;
-        NpgsqlDataReader? reader = null;
-        try
+        // PostgreSQL accepts SET TRANSACTION READ ONLY only before the first query of the
+        // transaction, so this must run before the user's SQL.
+        await using (var roCmd = new NpgsqlCommand("SET TRANSACTION READ ONLY", connection, tx))
         {
-            // PostgreSQL accepts SET TRANSACTION READ ONLY only before the first query of the
-            // transaction, so this must run before the user's SQL.
-            roCmd = new NpgsqlCommand("SET TRANSACTION READ ONLY", connection, tx);
             await roCmd.ExecuteNonQueryAsync(ct);
         }
-        finally
-        {
-            if (roCmd is not null) await roCmd.DisposeAsync();
-        }
 
-        try
-        {
-            // The timeout applies only to the user's command; the setup command keeps the default.
-            cmd = new NpgsqlCommand(sql, connection, tx) { CommandTimeout = timeoutSeconds };
-            reader = await cmd.ExecuteReaderAsync(ct);
+        // The timeout applies only to the user's command; the setup command keeps the default.
+        // The reader closes before its command, and both before the transaction and connection.
+        await using var cmd = new NpgsqlCommand(sql, connection, tx) { CommandTimeout = timeoutSeconds };
+        await using var reader = await cmd.ExecuteReaderAsync(ct);
 
-            var (columns, rows, hasMore) = await QueryReader.ReadAsync(
-                reader, rowLimit, ct, null);
+        var (columns, rows, hasMore) = await QueryReader.ReadAsync(reader, rowLimit, ct);
 
-            sw.Stop();
-            return new QueryResult(columns, rows, rows.Count, hasMore, sw.ElapsedMilliseconds);
-        }
-        finally
-        {
-            // The reader closes before its command, and both before the transaction and
-            // connection, which are disposed afterwards by await using.
-            if (reader is not null) await reader.DisposeAsync();
-            if (cmd is not null) await cmd.DisposeAsync();
-        }
+        sw.Stop();
+        return new QueryResult(columns, rows, rows.Count, hasMore, sw.ElapsedMilliseconds);
     }
 }

@@ -62,12 +62,12 @@ public sealed partial class ParserSqlSafetyGuard : ISqlSafetyGuard
             }
         }
 
-        if (((List<Statement>)statements).Count == 0)
+        if (statements.Count == 0)
         {
             return SqlSafetyResult.Reject("Çalıştırılabilir bir ifade bulunamadı.");
         }
 
-        if (((List<Statement>)statements).Count > 1)
+        if (statements.Count > 1)
         {
             return SqlSafetyResult.Reject("Yalnızca tek bir ifadeye izin verilir; çoklu ifade reddedildi.");
         }
