@@ -1,6 +1,7 @@
 using WelreZo.Api.Security;
 using WelreZo.Api.Contracts;
 using WelreZo.Core.Annotations;
+using WelreZo.Core.Cloud;
 using WelreZo.Core.Connections;
 using WelreZo.Core.Querying;
 using WelreZo.Core.Schema;
@@ -23,7 +24,7 @@ public static class AnnotationEndpoints
     {
         // Empty prefix keeps each route's full path while every endpoint below requires the
         // "schema.explore" capability.
-        var g = app.MapGroup(string.Empty).RequireCapability("schema.explore", "Şema inceleme yetkiniz yok. Sorularınızı Sorgu ekranından doğal dille sorabilirsiniz.");
+        var g = app.MapGroup(string.Empty).RequireCapability(CapabilityIds.SchemaExplore, "Şema inceleme yetkiniz yok. Sorularınızı Sorgu ekranından doğal dille sorabilirsiniz.");
 
         g.MapGet("/api/connections/{id}/risks", async (
             string id, string? database,

@@ -58,7 +58,7 @@ public static class AuthEndpoints
             await session.LogoutAsync(ct);
             // Returns a blank signed-out session directly instead of querying the session again
             // after logout.
-            return ApiResults.Ok(new Core.Cloud.SessionInfo(false, null, null, false, null, null,
+            return ApiResults.Ok(new SessionInfo(false, null, null, false, null, null,
                 null, null, null, null, false));
         });
 

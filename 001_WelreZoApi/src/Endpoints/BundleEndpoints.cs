@@ -36,7 +36,7 @@ public static class BundleEndpoints
                 var base64 = Convert.ToBase64String(codec.Encrypt(bundle, req.Password));
                 return ApiResults.Ok(new ExportConnectionsResult(base64, "welrezo-baglantilar.psconn"));
             })
-            .RequireCapability("connections.manage", ManageDenied);
+            .RequireCapability(CapabilityIds.ConnectionsManage, ManageDenied);
 
         app.MapPost("/api/connections/import/inspect", async Task<IResult>(
                 ImportConnectionsRequest req, IConnectionBundleCodec codec,
@@ -88,7 +88,7 @@ public static class BundleEndpoints
 
                 return ApiResults.Ok(new ImportCommitResult(saved, skipped));
             })
-            .RequireCapability("connections.manage",
+            .RequireCapability(CapabilityIds.ConnectionsManage,
                 "Bağlantı içe aktarma yetkiniz yok. Bu işlemi hesap yöneticiniz yapabilir.");
 
         return app;

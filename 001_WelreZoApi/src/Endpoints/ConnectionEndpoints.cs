@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using WelreZo.Api.Contracts;
 using WelreZo.Api.Security;
+using WelreZo.Core.Cloud;
 using WelreZo.Core.Connections;
 using WelreZo.Core.Querying;
 using WelreZo.Core.Schema;
@@ -33,7 +34,7 @@ public static class ConnectionEndpoints
                 if (profile is null)
                     return ApiResults.Fail(404, $"Baglanti bulunamadi: {id}");
 
-                var includeSecret = await gate.HasAsync("connections.manage", ct);
+                var includeSecret = await gate.HasAsync(CapabilityIds.ConnectionsManage, ct);
                 return ApiResults.Ok(ToSummary(profile, includeSecret ? describer : null));
             });
 
@@ -94,7 +95,7 @@ public static class ConnectionEndpoints
                     telemetry.Track("connection_added");
                 return ApiResults.Ok(ToSummary(profile, describer));
             })
-            .RequireCapability("connections.manage", ManageDenied);
+            .RequireCapability(CapabilityIds.ConnectionsManage, ManageDenied);
 
         app.MapDelete("/api/connections/{id}", async Task<IResult>(
                 string id, IConnectionProfileStore store, ISchemaService schema, CancellationToken ct) =>
@@ -103,7 +104,7 @@ public static class ConnectionEndpoints
                 schema.Invalidate(id);
                 return ApiResults.Ok(new { deleted = id });
             })
-            .RequireCapability("connections.manage", ManageDenied);
+            .RequireCapability(CapabilityIds.ConnectionsManage, ManageDenied);
 
         app.MapPost("/api/connections/test", async Task<IResult>(
                 TestConnectionRequest req, IConnectionProfileStore store, ISchemaService schema,
@@ -154,7 +155,7 @@ public static class ConnectionEndpoints
                     return ApiResults.Ok(new TestConnectionResult(false, ex.Message, null));
                 }
             })
-            .RequireCapability("connections.manage", ManageDenied);
+            .RequireCapability(CapabilityIds.ConnectionsManage, ManageDenied);
 
         return app;
     }

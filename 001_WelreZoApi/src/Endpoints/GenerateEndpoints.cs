@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using WelreZo.Api.Contracts;
 using WelreZo.Api.Security;
 using WelreZo.Core.Annotations;
+using WelreZo.Core.Cloud;
 using WelreZo.Core.Connections;
 using WelreZo.Core.Llm;
 using WelreZo.Core.Schema;
@@ -67,7 +68,7 @@ public static class GenerateEndpoints
                     return LlmErrorMapping.ToFailureResult(ex);
                 }
             })
-            .RequireCapability("sql.view", "SQL görüntüleme yetkiniz yok. Sorularınızı Sorgu ekranından doğal dille sorabilirsiniz.");
+            .RequireCapability(CapabilityIds.SqlView, "SQL görüntüleme yetkiniz yok. Sorularınızı Sorgu ekranından doğal dille sorabilirsiniz.");
 
         return app;
     }

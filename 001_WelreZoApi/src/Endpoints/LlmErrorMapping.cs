@@ -21,7 +21,7 @@ internal static class LlmErrorMapping
             new { code = quota.Code, plan = quota.Plan, limit = quota.Limit, used = quota.Used }),
 
         LlmCostCapException cap => ApiResults.Fail(503, cap.Message,
-            new { code = "cost_cap_exceeded", scope = cap.Scope }),
+            new { code = LlmCostCapException.WireCode, scope = cap.Scope }),
 
         CloudSessionException session when session.RequiresLogin => ApiResults.Fail(401, session.Message),
 

@@ -50,7 +50,7 @@ public static class QueryEndpoints
                     return ApiResults.Fail(403, "Sorgu kaydı bu bağlantıya ait değil.");
                 }
                 sql = registered.Sql;
-                queryId = req.QueryId!;
+                queryId = req.QueryId;
             }
             else
             {
@@ -61,7 +61,7 @@ public static class QueryEndpoints
 
                 // The literal-SQL path is privileged: running hand-written SQL needs the
                 // sql.execute capability. The query id path needs no such gate.
-                if (!await gate.HasAsync("sql.execute", ct))
+                if (!await gate.HasAsync(CapabilityIds.SqlExecute, ct))
                 {
                     return ApiResults.Fail(403, "SQL çalıştırma yetkiniz yok. Sorularınızı Sorgu ekranından doğal dille sorabilirsiniz.");
                 }
@@ -320,7 +320,7 @@ public static class QueryEndpoints
 
             // The redaction happens after registration and after flag detection, so both still see
             // the real SQL even when the client receives an empty string.
-            if (!await gate.HasAsync("sql.view", ct))
+            if (!await gate.HasAsync(CapabilityIds.SqlView, ct))
             {
                 // Users without the sql.view capability never see the SQL — it is
                 // redacted from this response (it is still registered above, so it can
