@@ -1,3 +1,5 @@
+using WelreZo.Core.Querying;
+
 namespace WelreZo.Core.Connections;
 
 /// <summary>Persisted connection definition, including the connection string used to connect.</summary>
@@ -16,10 +18,10 @@ public sealed record ConnectionProfile
     public required string ConnectionString { get; init; }
 
     /// <summary>Max rows fetched for a result grid / preview. Default 5 000.</summary>
-    public int RowLimit { get; init; } = 5000;
+    public int RowLimit { get; init; } = QueryLimits.DefaultMaxRows;
 
     /// <summary>Per-connection query/connect timeout. Default 30 s.</summary>
-    public int TimeoutSeconds { get; init; } = 30;
+    public int TimeoutSeconds { get; init; } = QueryLimits.DefaultTimeoutSeconds;
 }
 
 /// <summary>Whether an import may proceed and why it was refused if not.</summary>
