@@ -298,10 +298,10 @@ public static class QueryEndpoints
                 SelectedCount: selection.SelectedTables.Count,
                 SelectedTables: selection.SelectedTables);
 
-            var confirmedGuide = await annotations.GetAsync(id, req.Database, ct);
+            var reviewState = await annotations.GetAsync(id, req.Database, ct);
             // Flags are detected on the final SQL, meaning the repaired version whenever a repair
             // replaced the draft.
-            var usedFlags = AnnotationFlagUsage.FindUsed(generation.Sql, selection.Catalog, confirmedGuide.Entries);
+            var usedFlags = AnnotationFlagUsage.FindUsed(generation.Sql, selection.Catalog, reviewState.Entries);
 
             // The telemetry outcome reflects the final error after any repair, so a successful
             // repair counts as ask_succeeded.
